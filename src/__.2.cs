@@ -147,7 +147,7 @@ namespace 数据库
                 // This is the AppData folder used when no default folder can be found, and the
                 // folder data is copied from.
                 string oldPath = Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\收款语音播报\";
-                基础功能.提醒("正在更改数据文件夹");
+                提醒("正在更改数据文件夹");
                 工作文件夹 = Get默认工作目录();
                 if (工作文件夹 == string.Empty)
                 {
@@ -156,7 +156,7 @@ namespace 数据库
                     工作文件夹 = oldPath;
                     return;
                 }
-                基础功能.提示("数据文件夹要更改到：" + 工作文件夹);
+                提示("数据文件夹要更改到：" + 工作文件夹);
                 if (Directory.Exists(oldPath) && 工作文件夹 != oldPath)
                 {
                     // Deletable caches are cleared first so that less data is copied.
@@ -167,7 +167,7 @@ namespace 数据库
                     }
                     catch (Exception)
                     {
-                        基础功能.提醒("数据复制失败");
+                        提醒("数据复制失败");
                         // When the copy fails the old folder is kept, and the registry is not
                         // updated, so the move is tried again on the next start.
                         工作文件夹 = oldPath;
@@ -202,9 +202,9 @@ namespace 数据库
             // still opens.
             string v = Path.Combine(工作文件夹, "数据库");
             Directory.CreateDirectory(v);
-            // Tries to open up to five times and waits 0, 2, 4, 6 and 8 seconds after each
-            // failure. Missing, wrong-bitness or wrong-entry-point native libraries are rethrown
-            // at once, because a retry cannot help there.
+            // Tries to open up to five times and waits 0, 2, 4 and 6 seconds after each of the
+            // first four failures. Missing, wrong-bitness or wrong-entry-point native libraries are
+            // rethrown at once, because a retry cannot help there.
             for (int i = 0; i < 5; i++)
             {
                 try
@@ -227,9 +227,8 @@ namespace 数据库
                 }
                 catch (Exception ex)
                 {
-                    // i never reaches 5 inside the loop, so other errors are only reported and the
-                    // loop ends silently after the fifth try.
-                    if (i >= 5) throw;
+                    // Other errors are reported and retried; the fifth failure is rethrown.
+                    if (i >= 4) throw;
                     提示.Invoke(ex.Message);
                 }
                 System.Threading.Thread.Sleep(2000 * i);
@@ -493,7 +492,7 @@ namespace 数据库
 
         public static void 删除数据库文件()
         {
-            SQLiteHelper.main.删除数据main库文件();
+            SQLiteHelper.主.删除数据main库文件();
         }
 
 
@@ -615,9 +614,9 @@ namespace 数据库
         }
         public static void 复制软件数据(String SourcePath, String 目的地Path, bool 覆盖数据)
         {
-            基础功能.提醒("正在复制数据,请稍后...");
+            提醒("正在复制数据,请稍后...");
             基础功能.CopyDirectory(SourcePath, 目的地Path, 覆盖数据);
-            基础功能.提醒("数据复制完成");
+            提醒("数据复制完成");
         }
         public static void 删除(Object 收款记录)
         {
