@@ -324,26 +324,29 @@ namespace 数据库
         /// <summary>
         /// Keeps flushing until both queues are empty, so items added while a batch is being
         /// written are still saved. The thread slot is cleared on exit so that the next add can
-        /// start a new thread.
+        /// start a new thread; an item added just before that is picked up by a new thread
+        /// started here. A failure is reported through 提示, and what is left waits for the next add.
         /// </summary>
         public static void 保存工作进行时()
         {
-
+            bool 失败 = false;
             try
             {
-                // The counts are read without a lock. An item added just as the loop ends is
-                // picked up because its add starts a new thread.
+                // The counts are read without a lock; they are read again once the slot is cleared.
                 while ((需要添加List.Count > 0) || (需要保存List.Count > 0))
                 {
                     基础功能.CPU.等待CPU空闲();
                     执行保存();
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                失败 = true;
+                提示?.Invoke(ex.Message);
             }
             lock (保存线程锁)
                 保存工作进行时Thread = null;
+            if (!失败 && ((需要添加List.Count > 0) || (需要保存List.Count > 0))) Run执行线程();
         }
         /// <summary>
         /// Stops all background writes before the database files are handled. The flag is set first
@@ -572,7 +575,7 @@ namespace 数据库
 
         public static object 查找(Type tp, string 条件)
         {
-            object val = Query(tp, "select * from " + tp.Name + " where " + 条件 + " limit 0,1");
+            object val = Query(tp, "select * from " + tp.Name + " where " + 条件 + " limit 0,1").FirstOrDefault();
             return val;
         }
 

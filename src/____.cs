@@ -42,8 +42,7 @@ namespace 数据库
                     {
                         var tp = typeof(缓存图片);
                         默认.次要.CreateTables(tp);
-                        默认.次要.Execute(s, image, name);
-                        return;
+                        if (默认.次要.Execute(s, image, name) == 1) return;
                     }
                 }
             }

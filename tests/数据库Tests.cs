@@ -190,7 +190,8 @@ namespace 数据库.Tests
             Assert.Null(默认.Find<记录>("select * from 记录 where 数量 = 3"));
             Assert.Equal(2, 默认.查找<记录>("名称", "乙'").数量);
             Assert.Equal("甲", 默认.查找<记录>("数量 = 1").名称);
-            Assert.Single((IEnumerable<object>)默认.查找(typeof(记录), "数量 = 2"));
+            Assert.Equal("乙'", ((记录)默认.查找(typeof(记录), "数量 = 2")).名称);
+            Assert.Null(默认.查找(typeof(记录), "数量 = 3"));
             Assert.Equal("乙'", 默认.sqlTo<记录>(typeof(记录), "select * from 记录 where 数量 = 2").名称);
             Assert.Equal(3L, 默认.To<long>("select sum(数量) from 记录"));
             Assert.Equal(1, 默认.Execute("update 记录 set 数量 = ? where 名称 = ?", 7, "甲"));
