@@ -40,8 +40,7 @@ namespace 数据库
                 {
                     if (ex.Message.Contains("no such") || ex.Message.Contains("no column"))
                     {
-                        var tp = typeof(缓存图片);
-                        默认.次要.CreateTables(tp);
+                        默认.次要.CreateTables(typeof(缓存图片));
                         if (默认.次要.Execute(s, image, name) == 1) return;
                     }
                 }
@@ -67,7 +66,7 @@ namespace 数据库
 
             try
             {
-                image = 默认.次要.查找值<Image>($"缓存图片", "name", name, "image");
+                image = 默认.次要.查找值<Image>("缓存图片", "name", name, "image");
                 if (image == null) return null;
                 keyValues.Add(name, image);
                 return image;
@@ -77,8 +76,7 @@ namespace 数据库
 
                 if (ex.Message.Contains("no such") || ex.Message.Contains("no column"))
                 {
-                    var tp = typeof(缓存图片);
-                    默认.次要.CreateTables(tp);
+                    默认.次要.CreateTables(typeof(缓存图片));
                 }
                 return null;
             }

@@ -28,10 +28,9 @@ namespace 数据库
 
         static void 适配CPU平台(string 工作文件夹)
         {
-            if (System.Environment.Version.Major >= 4)
+            if (Environment.Version.Major >= 4)
             {
-                var n = IntPtr.Size;
-                if (n != 8)
+                if (IntPtr.Size != 8)
                 {
                     if (!基础功能.盘(工作文件夹))
                     {
@@ -79,7 +78,7 @@ namespace 数据库
                 catch { }
             }
             var 其它盘 = 可用盘.FirstOrDefault(disk => disk.Name.StartsWith("C",StringComparison.OrdinalIgnoreCase));
-            if (其它盘 != default(DriveInfo))
+            if (其它盘 != null)
             {
                 var testDir = Path.Combine(其它盘.Name, "收款数据");
                 if (TestDirectoryWritable(testDir)) return testDir + @"\";
@@ -231,7 +230,7 @@ namespace 数据库
                     if (i >= 4) throw;
                     提示.Invoke(ex.Message);
                 }
-                System.Threading.Thread.Sleep(2000 * i);
+                Thread.Sleep(2000 * i);
             }
 
         }
@@ -458,7 +457,7 @@ namespace 数据库
         }
 
 
-        public static int DeleteRange<T>(System.Collections.Generic.IEnumerable<T> objects)
+        public static int DeleteRange<T>(IEnumerable<T> objects)
         {
             return SQLiteHelper.主.DeleteRange<T>(objects);
         }
@@ -567,16 +566,13 @@ namespace 数据库
 
         public static T 查找<T>(string 条件) where T : class, new()
         {
-            Type tp = typeof(T);
             // Returns only the first matching row, or the default when no row matches.
-            T val = Find<T>("select * from " + tp.Name + " where " + 条件 + " limit 0,1");
-            return val;
+            return Find<T>("select * from " + typeof(T).Name + " where " + 条件 + " limit 0,1");
         }
 
         public static object 查找(Type tp, string 条件)
         {
-            object val = Query(tp, "select * from " + tp.Name + " where " + 条件 + " limit 0,1").FirstOrDefault();
-            return val;
+            return Query(tp, "select * from " + tp.Name + " where " + 条件 + " limit 0,1").FirstOrDefault();
         }
 
         public static T sqlTo<T>(Type tp, string sql, Func<IEnumerable<object>> 缺省初始化 = null)
