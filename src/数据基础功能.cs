@@ -83,12 +83,12 @@ namespace 数据库
         /// </summary>
         public static void 保存()
         {
-            var v = 主需要添加变化记录s;
+            var 待写 = 主需要添加变化记录s;
             主需要添加变化记录s = new List<object>();
-            SQLite.InsertAll(v);
-            v = 主需要保存变化记录s;
+            SQLite.InsertAll(待写);
+            待写 = 主需要保存变化记录s;
             主需要保存变化记录s = new List<object>();
-            SQLite.UpdateAll(v);
+            SQLite.UpdateAll(待写);
         }
     }
 }

@@ -31,17 +31,17 @@ namespace 数据库
             {
                 keyValues[name] = image;
 
-                string s = "update \"缓存图片\" set image= ? where name = ?";
+                string sql = "update \"缓存图片\" set image= ? where name = ?";
                 try
                 {
-                    if (默认.次要.Execute(s, image, name) == 1) return;
+                    if (默认.次要.Execute(sql, image, name) == 1) return;
                 }
                 catch (Exception ex)
                 {
                     if (ex.Message.Contains("no such") || ex.Message.Contains("no column"))
                     {
                         默认.次要.CreateTables(typeof(缓存图片));
-                        if (默认.次要.Execute(s, image, name) == 1) return;
+                        if (默认.次要.Execute(sql, image, name) == 1) return;
                     }
                 }
             }

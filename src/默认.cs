@@ -18,7 +18,7 @@ namespace 数据库
         private static volatile Thread 保存工作进行时Thread;
         private static int 已进入母盘清理静默状态;
         public static string 工作文件夹;
-        public delegate void 提醒函数(string v);
+        public delegate void 提醒函数(string 内容);
         public static 提醒函数 提醒;
         public static 提醒函数 提示;
         public static string 路径;
@@ -77,10 +77,10 @@ namespace 数据库
                 }
                 catch { }
             }
-            var 其它盘 = 可用盘.FirstOrDefault(disk => disk.Name.StartsWith("C",StringComparison.OrdinalIgnoreCase));
-            if (其它盘 != null)
+            var C盘 = 可用盘.FirstOrDefault(disk => disk.Name.StartsWith("C",StringComparison.OrdinalIgnoreCase));
+            if (C盘 != null)
             {
-                var testDir = Path.Combine(其它盘.Name, "收款数据");
+                var testDir = Path.Combine(C盘.Name, "收款数据");
                 if (TestDirectoryWritable(testDir)) return testDir + @"\";
             }
 
@@ -112,12 +112,12 @@ namespace 数据库
         /// <summary>
         /// Errors are swallowed so that cache cleanup can never stop the data move that follows it.
         /// </summary>
-        public static void 清理缓存(string v)
+        public static void 清理缓存(string 数据文件夹)
         {
             try
             {
-                基础功能.批量删除文件夹其中(Path.Combine(v, @"用于程序加速(可删除)\语音"));
-                基础功能.清空文件夹尽可能(Path.Combine(v, "安装包"));
+                基础功能.批量删除文件夹其中(Path.Combine(数据文件夹, @"用于程序加速(可删除)\语音"));
+                基础功能.清空文件夹尽可能(Path.Combine(数据文件夹, "安装包"));
             }
             catch (Exception)
             {
@@ -199,8 +199,8 @@ namespace 数据库
 
             // The database folder is created on every open so that a first run or a deleted folder
             // still opens.
-            string v = Path.Combine(工作文件夹, "数据库");
-            Directory.CreateDirectory(v);
+            string 数据库文件夹 = Path.Combine(工作文件夹, "数据库");
+            Directory.CreateDirectory(数据库文件夹);
             // Tries to open up to five times and waits 0, 2, 4 and 6 seconds after each of the
             // first four failures. Missing, wrong-bitness or wrong-entry-point native libraries are
             // rethrown at once, because a retry cannot help there.
@@ -208,8 +208,8 @@ namespace 数据库
             {
                 try
                 {
-                    路径 = v + @"\数据库.sqlite";
-                    SQLiteHelper.打开(v, 路径);
+                    路径 = 数据库文件夹 + @"\数据库.sqlite";
+                    SQLiteHelper.打开(数据库文件夹, 路径);
                     break;
                 }
                 catch (EntryPointNotFoundException)
@@ -375,20 +375,20 @@ namespace 数据库
         /// </summary>
         private static void 执行保存()
         {
-            object[] array;
+            object[] 待添加;
             lock (需要添加List)
             {
-                array = 需要添加List.ToArray();
+                待添加 = 需要添加List.ToArray();
                 需要添加List.Clear();
             }
-            if (array.Length != 0) TryInsertAll(array);
-            object[] array2;
+            if (待添加.Length != 0) TryInsertAll(待添加);
+            object[] 待保存;
             lock (需要保存List)
             {
-                array2 = 需要保存List.ToArray();
+                待保存 = 需要保存List.ToArray();
                 需要保存List.Clear();
             }
-            if (array2.Length != 0) 保存All(array2);
+            if (待保存.Length != 0) 保存All(待保存);
         }
 
         public static int 添加(object data)
@@ -506,9 +506,9 @@ namespace 数据库
         {
             return SQLiteHelper.主.恢复ListAll<T>(缺省初始化);
         }
-        public static T To<T>(string v)
+        public static T To<T>(string sql)
         {
-            return SQLiteHelper.主.To<T>(v);
+            return SQLiteHelper.主.To<T>(sql);
         }
 
         public static int CreateTables<T>()
