@@ -1,9 +1,6 @@
-using ByteConverHelper;
-
 using System;
 using System.Collections.Generic;
 using System.Drawing;
-using System.Linq;
 using SQLite;
 
 namespace 数据库

@@ -1,7 +1,3 @@
-using SQLite;
-using 内存数据;
-using ByteConverHelper;
-
 namespace 数据库
 {
     class 配置

@@ -1,4 +1,0 @@
-// The namespace src/__.cs and src/__.2.cs import; they call nothing from it.
-namespace 内存数据
-{
-}
