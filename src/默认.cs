@@ -292,7 +292,6 @@ namespace 数据库
             if (Interlocked.CompareExchange(ref 已进入母盘清理静默状态, 0, 0) != 0) return;
             lock (list)
                 if (!list.Contains(data))
-                
                 {
                     if (Interlocked.CompareExchange(ref 已进入母盘清理静默状态, 0, 0) != 0) return;
                     list.Add(data);
